@@ -102,9 +102,9 @@ namespace LanSniffer
                         if (gw >= 0) lock (_gatewayRtts) _gatewayRtts.Add(gw);
                     }
 
-                    // This fixed public target is pinged even when no gateway is known, and it is
-                    // independent of the DNS server being timed.
-                    var inet = PingOnce("223.5.5.5");
+                    // This public target (LANSNIFFER_INTERNET_PROBE, 223.5.5.5 by default) is pinged
+                    // even when no gateway is known, and it is independent of the DNS server being timed.
+                    var inet = PingOnce(Environment.GetEnvironmentVariable("LANSNIFFER_INTERNET_PROBE") ?? "223.5.5.5");
                     _internetSent++;
                     if (inet >= 0) lock (_internetRtts) _internetRtts.Add(inet);
 
