@@ -400,7 +400,7 @@ namespace LanSniffer {
         }
 
         static string ServiceName(int aPort, int bPort, Proto proto) {
-            int p = Math.Max(aPort, bPort);
+            int p = Math.Min(aPort, bPort);
             switch (p) {
                 case 80: case 8080: case 8000: case 8888: return "HTTP";
                 case 443: return "HTTPS";

@@ -87,6 +87,16 @@ namespace LanSniffer.Tests
             return stdout.Result + stderr;
         }
 
+        /// <summary>窗口里某类控件（递归）。</summary>
+        public static System.Collections.Generic.IEnumerable<T> All<T>(System.Windows.Forms.Control parent) where T : System.Windows.Forms.Control
+        {
+            foreach (System.Windows.Forms.Control c in parent.Controls)
+            {
+                if (c is T t) yield return t;
+                foreach (var inner in All<T>(c)) yield return inner;
+            }
+        }
+
         private static string Quote(string[] args)
         {
             var parts = new string[args.Length];

@@ -37,30 +37,35 @@ namespace LanSniffer.Tests
             finally { Directory.Delete(dir, true); }
         }
 
-        /// <summary>作业 11：--capture 在命名空间 A 里抓 6 秒，B 向 A 发带 Basic 口令的 HTTP 请求；写出的是原始 IP pcap。</summary>
+        /// <summary>
+        /// 作业 10/11/12：--capture 在命名空间 A 里抓 7 秒，B 向 A 发带 Basic 口令的 HTTP 请求。窗口实时分析出明文凭据
+        /// （异常页截图里有高危红色行），写出的是原始 IP pcap（导出按钮用同一写法）。
+        /// </summary>
         [Fact]
         public void TimedCaptureWritesRawIpPcapOfTheTraffic()
         {
             var dir = AppRunner.NewTempDir();
             var cap = Path.Combine(dir, "cap.pcap");
             var result = Path.Combine(dir, "r.txt");
+            var png = Path.Combine(dir, "live.png");
             try
             {
                 using (var ns = new NetNs())
                 {
                     AppRunner.Sh($"ip netns exec {ns.A} sh -c 'python3 -m http.server 80 --bind 10.77.0.1 </dev/null >/dev/null 2>&1 &'");
-                    using (var app = AppRunner.Start(ns.A, "--capture", "6", cap))
+                    using (var app = AppRunner.Start(ns.A, "--tab", "4", "--shot", png, "--shotdelay", "5000", "--capture", "7", cap))
                     {
                         // 程序何时开始抓包不确定：每秒发一次请求，直到它自己退出
                         var clock = Stopwatch.StartNew();
                         while (!app.WaitForExit(1000))
                         {
-                            if (clock.ElapsedMilliseconds > 60000) { app.Kill(); Assert.Fail("--capture 6 未自行结束"); }
+                            if (clock.ElapsedMilliseconds > 60000) { app.Kill(); Assert.Fail("--capture 7 未自行结束"); }
                             ns.InB("printf \"GET / HTTP/1.1\\r\\nHost: t\\r\\nAuthorization: Basic dTpw\\r\\n\\r\\n\" | nc -w1 10.77.0.1 80", false);
                         }
                         Assert.Equal(0, app.ExitCode);
                     }
                 }
+                Assert.True(WindowTests.CountPixels(png, Theme.SevHigh) > 50, "实时抓包未在异常页显示高危异常");
                 Assert.Equal(0, AppRunner.Run(60000, "--pcaptest", cap, result));
                 var lines = File.ReadAllLines(result);
                 Assert.StartsWith("link=原始 IP", lines.Single(l => l.StartsWith("link=")));
@@ -88,23 +93,15 @@ namespace LanSniffer.Tests
                 form.Show();
                 Application.DoEvents();
                 closer.Start();
-                var button = All<Button>(form).Single(b => b.Text == "开始抓包");
+                var button = AppRunner.All<Button>(form).Single(b => b.Text == "开始抓包");
                 button.PerformClick();
                 closer.Stop();
                 Assert.Contains(AppInfo.Title, dialogs);
                 Assert.Equal("开始抓包", button.Text);
-                Assert.Contains("抓包", All<Label>(form).Single(l => l.Text.StartsWith("来源：")).Text);
+                Assert.Contains("抓包", AppRunner.All<Label>(form).Single(l => l.Text.StartsWith("来源：")).Text);
                 form.Close();
             }
         }
 
-        private static IEnumerable<T> All<T>(Control parent) where T : Control
-        {
-            foreach (Control c in parent.Controls)
-            {
-                if (c is T t) yield return t;
-                foreach (var inner in All<T>(c)) yield return inner;
-            }
-        }
     }
 }

@@ -13,7 +13,7 @@ namespace LanSniffer.Tests
     public class WindowTests
     {
         // 截图里某种颜色的像素数（用来认出按级别上色的异常行）
-        private static int CountPixels(string png, Color color)
+        internal static int CountPixels(string png, Color color)
         {
             using (var bmp = new Bitmap(png))
             {
@@ -95,14 +95,14 @@ namespace LanSniffer.Tests
                     {
                         form.Show();
                         Application.DoEvents();
-                        All<Button>(form).Single(b => b.Text == "保存报告").PerformClick();
+                        AppRunner.All<Button>(form).Single(b => b.Text == "保存报告").PerformClick();
                         Application.DoEvents();
                         var report = Directory.GetFiles(Path.Combine(dir, "LanSniffer"), "*.txt").Single();
                         var text = File.ReadAllText(report);
                         Assert.Contains("健康评分", text);
                         Assert.Contains("数据来源：演示数据", text);
                         Assert.Contains(report, StatusText(form));
-                        Assert.Contains("健康评分", All<TextBox>(form).Single(t => t.Text.StartsWith("局域网抓包分析报告")).Text);
+                        Assert.Contains("健康评分", AppRunner.All<TextBox>(form).Single(t => t.Text.StartsWith("局域网抓包分析报告")).Text);
                         form.Close();
                     }
                 }
@@ -136,16 +136,8 @@ namespace LanSniffer.Tests
 
         private static string StatusText(Form form)
         {
-            return All<Label>(form).Single(l => l.Text.StartsWith("来源：")).Text;
+            return AppRunner.All<Label>(form).Single(l => l.Text.StartsWith("来源：")).Text;
         }
 
-        private static System.Collections.Generic.IEnumerable<T> All<T>(Control parent) where T : Control
-        {
-            foreach (Control c in parent.Controls)
-            {
-                if (c is T t) yield return t;
-                foreach (var inner in All<T>(c)) yield return inner;
-            }
-        }
     }
 }
