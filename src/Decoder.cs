@@ -24,11 +24,11 @@ namespace LanSniffer
             try
             {
                 if (frame == null || frame.Length < 14) return null;
-                var dstMac = NetBytes.Mac(frame, 0);
-                var srcMac = NetBytes.Mac(frame, 6);
-                int type = NetBytes.U16(frame, 12), start = 14;
+                var dstMac = Bin.Mac(frame, 0);
+                var srcMac = Bin.Mac(frame, 6);
+                int type = Bin.U16(frame, 12), start = 14;
                 // 802.1Q VLAN 标签：跳过 4 字节取内层类型
-                if (type == 0x8100 && frame.Length >= 18) { type = NetBytes.U16(frame, 16); start = 18; }
+                if (type == 0x8100 && frame.Length >= 18) { type = Bin.U16(frame, 16); start = 18; }
                 PacketRecord p;
                 if (type == 0x0800)
                 {
@@ -63,7 +63,7 @@ namespace LanSniffer
         /// <summary>内网地址：RFC1918、回环、链路本地。</summary>
         public static bool IsPrivate(string ip)
         {
-            var b = NetBytes.TryParseIp(ip);
+            var b = Bin.TryParseIp(ip);
             if (b == null) return false;
             return b[0] == 10 || b[0] == 127 ||
                    (b[0] == 172 && b[1] >= 16 && b[1] <= 31) ||
@@ -74,21 +74,21 @@ namespace LanSniffer
         /// <summary>受限广播、按 /24 算的子网广播（x.x.x.255）与组播 224.0.0.0/4。</summary>
         public static bool IsBroadcastOrMulticast(string ip)
         {
-            var b = NetBytes.TryParseIp(ip);
+            var b = Bin.TryParseIp(ip);
             return b != null && (b[3] == 255 || (b[0] >= 224 && b[0] <= 239));
         }
 
         private static PacketRecord Arp(byte[] f, int a, DateTime time)
         {
             // 只认以太网 + IPv4 的 ARP（硬件类型 1，协议 0x0800，地址长度 6/4）
-            if (f.Length < a + 28 || NetBytes.U16(f, a) != 1 || NetBytes.U16(f, a + 2) != 0x0800 || f[a + 4] != 6 || f[a + 5] != 4)
+            if (f.Length < a + 28 || Bin.U16(f, a) != 1 || Bin.U16(f, a + 2) != 0x0800 || f[a + 4] != 6 || f[a + 5] != 4)
                 return null;
-            int op = NetBytes.U16(f, a + 6);
+            int op = Bin.U16(f, a + 6);
             var p = new PacketRecord
             {
                 Time = time, Proto = Proto.Arp, Transport = "ARP", Length = f.Length,
-                SrcMac = NetBytes.Mac(f, a + 8), SrcIp = NetBytes.Ip(f, a + 14),
-                DstMac = NetBytes.Mac(f, a + 18), DstIp = NetBytes.Ip(f, a + 24)
+                SrcMac = Bin.Mac(f, a + 8), SrcIp = Bin.Ip(f, a + 14),
+                DstMac = Bin.Mac(f, a + 18), DstIp = Bin.Ip(f, a + 24)
             };
             p.Info = op == 1 ? "ARP 请求：谁是 " + p.DstIp + "？"
                    : op == 2 ? "ARP 应答：" + p.SrcIp + " 在 " + p.SrcMac
@@ -100,7 +100,7 @@ namespace LanSniffer
         {
             if (buf == null || offset < 0 || length < 20 || offset + length > buf.Length || buf[offset] >> 4 != 4) return null;
             int ihl = (buf[offset] & 0x0F) * 4;
-            int total = NetBytes.U16(buf, offset + 2);
+            int total = Bin.U16(buf, offset + 2);
             // 大包分段卸载（TSO/LSO）时本机发出的包总长度字段为 0
             if (total == 0) total = length;
             if (ihl < 20 || total < ihl || length < ihl) return null;
@@ -112,11 +112,11 @@ namespace LanSniffer
             var p = new PacketRecord
             {
                 Time = time, SrcMac = srcMac, DstMac = dstMac, Length = total, Ttl = d[8],
-                SrcIp = NetBytes.Ip(d, 12), DstIp = NetBytes.Ip(d, 16)
+                SrcIp = Bin.Ip(d, 12), DstIp = Bin.Ip(d, 16)
             };
             p.Broadcast = IsBroadcastOrMulticast(p.DstIp) || dstMac == BroadcastMac;
             int t = ihl;
-            int fragment = NetBytes.U16(d, 6) & 0x1FFF;
+            int fragment = Bin.U16(d, 6) & 0x1FFF;
             switch (protocol)
             {
                 case 1: p.Proto = Proto.Icmp; p.Transport = "ICMP"; break;
@@ -154,23 +154,23 @@ namespace LanSniffer
             }
             if (protocol == 6)
             {
-                p.SrcPort = NetBytes.U16(d, t);
-                p.DstPort = NetBytes.U16(d, t + 2);
-                p.Seq = NetBytes.U32(d, t + 4);
-                p.AckNo = NetBytes.U32(d, t + 8);
+                p.SrcPort = Bin.U16(d, t);
+                p.DstPort = Bin.U16(d, t + 2);
+                p.Seq = Bin.U32(d, t + 4);
+                p.AckNo = Bin.U32(d, t + 8);
                 int dataOffset = (d[t + 12] >> 4) * 4;
                 if (dataOffset < 20 || t + dataOffset > d.Length) return null;
                 p.Flags = TcpFlags(d[t + 13]);
                 p.PayloadLength = total - ihl - dataOffset;
                 if (p.PayloadLength < 0) return null;
-                p.Info = p.SrcPort + " → " + p.DstPort + " [" + p.Flags + "] Seq=" + p.Seq + " Win=" + NetBytes.U16(d, t + 14);
+                p.Info = p.SrcPort + " → " + p.DstPort + " [" + p.Flags + "] Seq=" + p.Seq + " Win=" + Bin.U16(d, t + 14);
                 var app = TcpApp(p, Slice(d, t + dataOffset));
                 if (app.Length > 0) p.Info += "  " + app;
                 return p;
             }
             if (d.Length < t + 8) return null;
-            p.SrcPort = NetBytes.U16(d, t);
-            p.DstPort = NetBytes.U16(d, t + 2);
+            p.SrcPort = Bin.U16(d, t);
+            p.DstPort = Bin.U16(d, t + 2);
             var payload = Slice(d, t + 8);
             p.Info = p.SrcPort + " → " + p.DstPort + "  Len=" + payload.Length;
             try
@@ -262,16 +262,16 @@ namespace LanSniffer
             // 记录头 5 字节 + 握手头 4 字节，然后是版本 2、随机数 32、会话 ID、密码套件、压缩方法、扩展
             int pos = 9 + 2 + 32;
             pos += 1 + m[pos];
-            pos += 2 + NetBytes.U16(m, pos);
+            pos += 2 + Bin.U16(m, pos);
             pos += 1 + m[pos];
             if (pos + 2 > m.Length) return "";
-            int end = pos + 2 + NetBytes.U16(m, pos);
+            int end = pos + 2 + Bin.U16(m, pos);
             pos += 2;
             while (pos + 4 <= end)
             {
-                int type = NetBytes.U16(m, pos), len = NetBytes.U16(m, pos + 2);
+                int type = Bin.U16(m, pos), len = Bin.U16(m, pos + 2);
                 // server_name：列表长度 2、名字类型 1（0 = 主机名）、名字长度 2、名字
-                if (type == 0 && m[pos + 6] == 0) return Encoding.ASCII.GetString(m, pos + 9, NetBytes.U16(m, pos + 7));
+                if (type == 0 && m[pos + 6] == 0) return Encoding.ASCII.GetString(m, pos + 9, Bin.U16(m, pos + 7));
                 pos += 4 + len;
             }
             return "";
@@ -281,18 +281,18 @@ namespace LanSniffer
         {
             if (m.Length < 12) return;
             bool mdns = p.SrcPort == 5353 || p.DstPort == 5353;
-            int flags = NetBytes.U16(m, 2);
+            int flags = Bin.U16(m, 2);
             p.DnsPort = true;
             p.DnsIsResponse = (flags & 0x8000) != 0;
             p.DnsRcode = flags & 0x0F;
-            int questions = NetBytes.U16(m, 4);
-            int records = NetBytes.U16(m, 6) + NetBytes.U16(m, 8) + NetBytes.U16(m, 10);
-            int answers = NetBytes.U16(m, 6);
+            int questions = Bin.U16(m, 4);
+            int records = Bin.U16(m, 6) + Bin.U16(m, 8) + Bin.U16(m, 10);
+            int answers = Bin.U16(m, 6);
             int pos = 12;
             for (int i = 0; i < questions; i++)
             {
                 var name = DnsName(m, ref pos);
-                if (i == 0) { p.DnsName = name; p.DnsQueryType = NetBytes.U16(m, pos); }
+                if (i == 0) { p.DnsName = name; p.DnsQueryType = Bin.U16(m, pos); }
                 pos += 4;
             }
             string address = "";
@@ -301,9 +301,9 @@ namespace LanSniffer
                 for (int i = 0; i < records && i < 64; i++)
                 {
                     var name = DnsName(m, ref pos);
-                    int type = NetBytes.U16(m, pos), len = NetBytes.U16(m, pos + 8);
+                    int type = Bin.U16(m, pos), len = Bin.U16(m, pos + 8);
                     if (p.DnsName.Length == 0) p.DnsName = name;
-                    if (type == 1 && len == 4 && i < answers && address.Length == 0) address = NetBytes.Ip(m, pos + 10);
+                    if (type == 1 && len == 4 && i < answers && address.Length == 0) address = Bin.Ip(m, pos + 10);
                     // mDNS 应答里 .local 的地址记录就是应答者自己的主机名
                     if (mdns && p.DnsIsResponse && (type == 1 || type == 28) && p.HostName.Length == 0 &&
                         name.EndsWith(".local", StringComparison.OrdinalIgnoreCase))
@@ -385,7 +385,7 @@ namespace LanSniffer
         private static void Dhcp(PacketRecord p, byte[] m)
         {
             // BOOTP 固定部分 236 字节，之后是魔数 63 82 53 63 和选项
-            if (m.Length < 240 || NetBytes.U32(m, 236) != 0x63825363) return;
+            if (m.Length < 240 || Bin.U32(m, 236) != 0x63825363) return;
             bool fromServer = m[0] == 2 && p.SrcPort == 67;
             string server = "";
             for (int pos = 240; pos < m.Length && m[pos] != 255; )
@@ -394,7 +394,7 @@ namespace LanSniffer
                 if (code == 0) { pos++; continue; }
                 int len = m[pos + 1];
                 if (code == 53 && len >= 1) p.DhcpMessageType = m[pos + 2];
-                else if (code == 54 && len == 4) server = NetBytes.Ip(m, pos + 2);
+                else if (code == 54 && len == 4) server = Bin.Ip(m, pos + 2);
                 else if (code == 12) p.DhcpHostName = Encoding.ASCII.GetString(m, pos + 2, len).TrimEnd('\0');
                 pos += 2 + len;
             }
@@ -404,45 +404,6 @@ namespace LanSniffer
             string[] names = { "", "发现 (DISCOVER)", "提供 (OFFER)", "请求 (REQUEST)", "拒绝 (DECLINE)", "确认 (ACK)", "否认 (NAK)", "释放 (RELEASE)", "通知 (INFORM)" };
             var kind = p.DhcpMessageType > 0 && p.DhcpMessageType < names.Length ? names[p.DhcpMessageType] : "类型 " + p.DhcpMessageType;
             p.Info = p.SrcPort + " → " + p.DstPort + "  DHCP " + kind + (p.DhcpHostName.Length > 0 ? " 主机名=" + p.DhcpHostName : "");
-        }
-    }
-
-    /// <summary>Decoder 与 PacketBuilder 共用的字节小工具：大端读写、MAC/IP 文本互转。</summary>
-    internal static class NetBytes
-    {
-        public static int U16(byte[] b, int at) { return (b[at] << 8) | b[at + 1]; }
-
-        public static uint U32(byte[] b, int at) { return (uint)((b[at] << 24) | (b[at + 1] << 16) | (b[at + 2] << 8) | b[at + 3]); }
-
-        public static void Put16(byte[] b, int at, int value) { b[at] = (byte)(value >> 8); b[at + 1] = (byte)value; }
-
-        public static void Put32(byte[] b, int at, uint value) { Put16(b, at, (int)(value >> 16)); Put16(b, at + 2, (int)value); }
-
-        public static string Mac(byte[] b, int at) { return BitConverter.ToString(b, at, 6); }
-
-        public static string Ip(byte[] b, int at) { return b[at] + "." + b[at + 1] + "." + b[at + 2] + "." + b[at + 3]; }
-
-        /// <summary>"AA-BB-CC-DD-EE-FF" 或 "aa:bb:…" → 6 字节。</summary>
-        public static byte[] ParseMac(string mac)
-        {
-            var parts = mac.Split('-', ':');
-            if (parts.Length != 6) throw new FormatException("MAC 地址格式错误：" + mac);
-            var b = new byte[6];
-            for (int i = 0; i < 6; i++) b[i] = Convert.ToByte(parts[i], 16);
-            return b;
-        }
-
-        /// <summary>点分十进制 IPv4 → 4 字节；格式不对返回 null。</summary>
-        public static byte[] TryParseIp(string ip)
-        {
-            var parts = (ip ?? "").Split('.');
-            if (parts.Length != 4) return null;
-            var b = new byte[4];
-            for (int i = 0; i < 4; i++)
-            {
-                if (!byte.TryParse(parts[i], out b[i])) return null;
-            }
-            return b;
         }
     }
 }

@@ -15,9 +15,9 @@ namespace LanSniffer
         public static byte[] Ethernet(string dstMac, string srcMac, int etherType, byte[] payload)
         {
             var f = new byte[14 + payload.Length];
-            NetBytes.ParseMac(dstMac).CopyTo(f, 0);
-            NetBytes.ParseMac(srcMac).CopyTo(f, 6);
-            NetBytes.Put16(f, 12, etherType);
+            Bin.ParseMac(dstMac).CopyTo(f, 0);
+            Bin.ParseMac(srcMac).CopyTo(f, 6);
+            Bin.Put16(f, 12, etherType);
             payload.CopyTo(f, 14);
             return f;
         }
@@ -27,13 +27,13 @@ namespace LanSniffer
         {
             payload = payload ?? new byte[0];
             var t = new byte[20 + payload.Length];
-            NetBytes.Put16(t, 0, srcPort);
-            NetBytes.Put16(t, 2, dstPort);
-            NetBytes.Put32(t, 4, seq);
-            NetBytes.Put32(t, 8, (flags & 0x10) != 0 ? 1u : 0u);
+            Bin.Put16(t, 0, srcPort);
+            Bin.Put16(t, 2, dstPort);
+            Bin.Put32(t, 4, seq);
+            Bin.Put32(t, 8, (flags & 0x10) != 0 ? 1u : 0u);
             t[12] = 0x50;                  // 首部 5 个 32 位字
             t[13] = flags;
-            NetBytes.Put16(t, 14, window);
+            Bin.Put16(t, 14, window);
             payload.CopyTo(t, 20);
             return Ipv4(srcIp, dstIp, 6, t);
         }
@@ -42,13 +42,13 @@ namespace LanSniffer
         public static byte[] Arp(int operation, string senderMac, string senderIp, string targetMac, string targetIp)
         {
             var a = new byte[28];
-            NetBytes.Put16(a, 0, 1);           // 以太网
-            NetBytes.Put16(a, 2, 0x0800);      // IPv4
+            Bin.Put16(a, 0, 1);           // 以太网
+            Bin.Put16(a, 2, 0x0800);      // IPv4
             a[4] = 6; a[5] = 4;
-            NetBytes.Put16(a, 6, operation);
-            NetBytes.ParseMac(senderMac).CopyTo(a, 8);
+            Bin.Put16(a, 6, operation);
+            Bin.ParseMac(senderMac).CopyTo(a, 8);
             Ip(senderIp).CopyTo(a, 14);
-            NetBytes.ParseMac(targetMac).CopyTo(a, 18);
+            Bin.ParseMac(targetMac).CopyTo(a, 18);
             Ip(targetIp).CopyTo(a, 24);
             return Ethernet(operation == 1 ? "FF-FF-FF-FF-FF-FF" : targetMac, senderMac, 0x0806, a);
         }
@@ -130,8 +130,8 @@ namespace LanSniffer
             var data = Encoding.ASCII.GetBytes("abcdefghijklmnopqrstuvwabcdefghi");
             var icmp = new byte[8 + data.Length];
             icmp[0] = (byte)(reply ? 0 : 8);
-            NetBytes.Put16(icmp, 4, 1);        // 标识
-            NetBytes.Put16(icmp, 6, 1);        // 序号
+            Bin.Put16(icmp, 4, 1);        // 标识
+            Bin.Put16(icmp, 6, 1);        // 序号
             data.CopyTo(icmp, 8);
             return Ipv4(srcIp, dstIp, 1, icmp);
         }
@@ -139,9 +139,9 @@ namespace LanSniffer
         private static byte[] Udp(string srcIp, string dstIp, int srcPort, int dstPort, byte[] payload)
         {
             var u = new byte[8 + payload.Length];
-            NetBytes.Put16(u, 0, srcPort);
-            NetBytes.Put16(u, 2, dstPort);
-            NetBytes.Put16(u, 4, u.Length);
+            Bin.Put16(u, 0, srcPort);
+            Bin.Put16(u, 2, dstPort);
+            Bin.Put16(u, 4, u.Length);
             payload.CopyTo(u, 8);
             return Ipv4(srcIp, dstIp, 17, u);
         }
@@ -151,17 +151,17 @@ namespace LanSniffer
         {
             var p = new byte[20 + segment.Length];
             p[0] = 0x45;
-            NetBytes.Put16(p, 2, p.Length);
-            NetBytes.Put16(p, 6, 0x4000);
+            Bin.Put16(p, 2, p.Length);
+            Bin.Put16(p, 6, 0x4000);
             p[8] = Ttl;
             p[9] = protocol;
             Ip(srcIp).CopyTo(p, 12);
             Ip(dstIp).CopyTo(p, 16);
-            NetBytes.Put16(p, 10, Checksum(p, 0, 20, 0));
+            Bin.Put16(p, 10, Checksum(p, 0, 20, 0));
             segment.CopyTo(p, 20);
             if (protocol == 1)
             {
-                NetBytes.Put16(p, 22, Checksum(p, 20, segment.Length, 0));
+                Bin.Put16(p, 22, Checksum(p, 20, segment.Length, 0));
             }
             else
             {
@@ -169,7 +169,7 @@ namespace LanSniffer
                 uint pseudo = Sum(p, 12, 8) + protocol + (uint)segment.Length;
                 int sum = Checksum(p, 20, segment.Length, pseudo);
                 // UDP 里 0 表示“未计算”，算出 0 时写 0xFFFF
-                NetBytes.Put16(p, 20 + (protocol == 6 ? 16 : 6), protocol == 17 && sum == 0 ? 0xFFFF : sum);
+                Bin.Put16(p, 20 + (protocol == 6 ? 16 : 6), protocol == 17 && sum == 0 ? 0xFFFF : sum);
             }
             return p;
         }
@@ -220,7 +220,7 @@ namespace LanSniffer
 
         private static byte[] Ip(string ip)
         {
-            var b = NetBytes.TryParseIp(ip);
+            var b = Bin.TryParseIp(ip);
             if (b == null) throw new FormatException("IPv4 地址格式错误：" + ip);
             return b;
         }

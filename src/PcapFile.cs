@@ -240,28 +240,4 @@ namespace LanSniffer
             return true;
         }
     }
-
-    /// <summary>时间与字节序的小工具。</summary>
-    public static class Bin
-    {
-        public static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
-        /// <summary>1970-01-01 UTC 起的秒数；本地（或未指明）时间先换成 UTC。</summary>
-        public static long ToUnixSeconds(DateTime time)
-        {
-            return (time.ToUniversalTime().Ticks - Epoch.Ticks) / TimeSpan.TicksPerSecond;
-        }
-
-        public static int U16(byte[] b, int offset, bool bigEndian)
-        {
-            return bigEndian ? b[offset] << 8 | b[offset + 1] : b[offset] | b[offset + 1] << 8;
-        }
-
-        public static uint U32(byte[] b, int offset, bool bigEndian)
-        {
-            return bigEndian
-                ? (uint)(b[offset] << 24 | b[offset + 1] << 16 | b[offset + 2] << 8 | b[offset + 3])
-                : (uint)(b[offset] | b[offset + 1] << 8 | b[offset + 2] << 16 | b[offset + 3] << 24);
-        }
-    }
 }
