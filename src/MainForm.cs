@@ -690,9 +690,7 @@ namespace LanSniffer
             _reportBox.Text = text;
             try
             {
-                // Windows 下替换不改变什么；Mono 在 Linux 上不把反斜杠当分隔符，不替换会建出名为“…\LanSniffer”的目录
-                var directory = Environment.ExpandEnvironmentVariables(AppInfo.LogDirectory).Replace('\\', Path.DirectorySeparatorChar);
-                var path = ReportBuilder.Save(text, directory);
+                var path = ReportBuilder.Save(text, Environment.ExpandEnvironmentVariables(AppInfo.LogDirectory));
                 _message = "报告已保存：" + path;
             }
             catch (Exception ex)

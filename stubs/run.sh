@@ -11,6 +11,8 @@ for name in rawsock advapi32; do
 done
 exe=${LANSNIFFER_EXE:-$here/../bin/Release/net48/LanSniffer.exe}
 export LOCALAPPDATA=${LOCALAPPDATA:-$HOME/.local/share}
+# 让 Mono 把路径里的反斜杠当分隔符（%LOCALAPPDATA%\LanSniffer）
+export MONO_IOMAP=all
 export LD_LIBRARY_PATH=$here${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
 export LD_PRELOAD="$here/librawsock.so $here/libadvapi32.so${LD_PRELOAD:+ $LD_PRELOAD}"
 exec mono "$exe" "$@"

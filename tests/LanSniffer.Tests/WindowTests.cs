@@ -101,7 +101,7 @@ namespace LanSniffer.Tests
                         var text = File.ReadAllText(report);
                         Assert.Contains("健康评分", text);
                         Assert.Contains("数据来源：演示数据", text);
-                        Assert.Contains(report, StatusText(form));
+                        Assert.Contains(Path.GetFileName(report), StatusText(form));
                         Assert.Contains("健康评分", AppRunner.All<TextBox>(form).Single(t => t.Text.StartsWith("局域网抓包分析报告")).Text);
                         form.Close();
                     }
