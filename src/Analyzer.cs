@@ -303,11 +303,13 @@ namespace LanSniffer {
         }
 
         void TrackConversation(PacketRecord packet) {
-            // Orders the endpoints so that A→B and B→A packets share one conversation entry.
+            // Orders the endpoints so that A→B and B→A packets share one conversation entry, by
+            // the same rule as TrackTcpQuality (the smaller port breaks a tie of equal IPs).
             // ABytes grows only when the sender is A. Snapshot looks up the TCP quality entry by
             // this exact key, so changing the format here or in TrackTcpQuality loses the RTT,
             // retransmission and state columns.
-            bool swap = string.CompareOrdinal(packet.SrcIp, packet.DstIp) <= 0;
+            bool swap = string.CompareOrdinal(packet.SrcIp, packet.DstIp) < 0 ||
+                        (string.CompareOrdinal(packet.SrcIp, packet.DstIp) == 0 && packet.SrcPort <= packet.DstPort);
             var a = swap ? packet.SrcIp : packet.DstIp;
             var b = swap ? packet.DstIp : packet.SrcIp;
             int ap = swap ? packet.SrcPort : packet.DstPort;
@@ -543,11 +545,10 @@ namespace LanSniffer {
             // ⑨ 广播风暴：全网最近 10 秒广播报文占比过高
             int broadcasts = _broadcastWindow.Count;
             if (broadcasts >= 50) {
-                // The packets in the last 10 s are estimated from the last Tick rate times 10, and
-                // Math.Max avoids division by zero before the first Tick. Example: 60 broadcasts
-                // at 20 pps give 60/200 = 0.30, which is Medium, and 0.4 or more is High. With a
-                // low rate the ratio can exceed 1.
-                double ratio = broadcasts / Math.Max(1.0, _pps * 10.0);
+                // The denominator is every packet of the last 10 s, kept in _packetTimes in packet
+                // time like _broadcastWindow, as GetBroadcastStats uses. Example: 60 broadcasts
+                // among 200 packets give 60/200 = 0.30, which is Medium, and 0.4 or more is High.
+                double ratio = broadcasts / Math.Max(1.0, _packetTimes.Count);
                 if (ratio >= 0.25) {
                     Add("broadcast-storm", ratio >= 0.4 ? Severity.High : Severity.Medium, "全网", "广播/组播报文比例过高",
                         $"最近 10 秒广播与组播报文占比约 {ratio:P0}（{broadcasts} 个），可能由网卡故障、环路、ARP 泛洪或大量 P2P 发现协议引起。",

@@ -290,9 +290,10 @@ namespace LanSniffer
 
             // 本机带宽
             var stat = _analyzer.Snapshot();
-            // The 1 s floor avoids dividing by zero right after start. Example: 12,500,000 bytes
-            // over 10 s gives 10 Mbps.
-            var secs = Math.Max(1, m.Seconds);
+            // The bytes count from the analyzer's StartedAt, so they are divided by its elapsed
+            // time. The 1 s floor avoids dividing by zero right after start. Example: 12,500,000
+            // bytes over 10 s gives 10 Mbps.
+            var secs = Math.Max(1, (DateTime.Now - stat.StartedAt).TotalSeconds);
             m.LocalMbps = (stat.TotalBytes * 8) / 1e6 / secs;
 
             // 广播

@@ -16,5 +16,37 @@ namespace LanSniffer.Tests
             var services = analyzer.Snapshot().Conversations.Select(c => c.Service).OrderBy(s => s).ToList();
             Assert.Equal(new[] { "DNS", "HTTPS" }, services);
         }
+
+        /// <summary>像读文件那样按包时间导入（没有 Tick）：60 个广播夹在 600 个单播里（约 9%），不算广播风暴。</summary>
+        [Fact]
+        public void LowBroadcastShareInFileIsNoStorm()
+        {
+            var analyzer = new Analyzer(new[] { "192.168.1.100" }, "192.168.1.1");
+            var t0 = new DateTime(2026, 1, 1, 12, 0, 0);
+            for (int i = 0; i < 660; i++)
+            {
+                var time = t0.AddMilliseconds(i * 13);
+                if (i % 11 == 0)
+                    analyzer.Ingest(Decoder.FromEthernet(PacketBuilder.Arp(1, "00-11-22-33-44-55", "192.168.1.1", "00-00-00-00-00-00", "192.168.1.100"), time));
+                else
+                    analyzer.Ingest(Decoder.FromIp(PacketBuilder.Tcp("192.168.1.100", "192.168.1.20", 50000, 445, (uint)i, 0x18, new byte[100]), time));
+            }
+            Assert.DoesNotContain(analyzer.Snapshot().Anomalies, a => a.Type == "broadcast-storm");
+        }
+
+        /// <summary>回环网卡上两端 IP 相同：两个方向仍是一条会话，带握手 RTT。</summary>
+        [Fact]
+        public void LoopbackFlowIsOneConversationWithRtt()
+        {
+            var analyzer = new Analyzer(new[] { "127.0.0.1" }, "");
+            var t0 = new DateTime(2026, 1, 1, 12, 0, 0);
+            analyzer.Ingest(Decoder.FromIp(PacketBuilder.Tcp("127.0.0.1", "127.0.0.1", 51000, 80, 1000, 0x02), t0));
+            analyzer.Ingest(Decoder.FromIp(PacketBuilder.Tcp("127.0.0.1", "127.0.0.1", 80, 51000, 5000, 0x12), t0.AddMilliseconds(35)));
+            analyzer.Ingest(Decoder.FromIp(PacketBuilder.Tcp("127.0.0.1", "127.0.0.1", 51000, 80, 1001, 0x10), t0.AddMilliseconds(36)));
+            analyzer.Ingest(Decoder.FromIp(PacketBuilder.Tcp("127.0.0.1", "127.0.0.1", 51000, 80, 1001, 0x18, new byte[300]), t0.AddMilliseconds(37)));
+            var conv = Assert.Single(analyzer.Snapshot().Conversations);
+            Assert.Equal(4, conv.Packets);
+            Assert.Equal(35, conv.RttMs, 1);
+        }
     }
 }
