@@ -36,36 +36,8 @@ namespace LanSniffer.Tests
         /// <summary>运行程序直到退出；超时则结束进程并判失败。返回退出码。</summary>
         public static int Run(int timeoutMs, params string[] args) => RunIn(null, timeoutMs, args);
 
-        /// <summary>
-        /// 在给定网络命名空间内运行程序（null 表示本机命名空间）。
-        /// 偶尔（见于本机同时跑着另一轮测试时）一次启动连不上 Xvfb：程序把错误记进 error.log 后照常以 0 退出。
-        /// 这种情况隔一秒重跑，最多三次。
-        /// </summary>
+        /// <summary>在给定网络命名空间内运行程序（null 表示本机命名空间）。</summary>
         public static int RunIn(string netns, int timeoutMs, params string[] args)
-        {
-            for (int attempt = 1; ; attempt++)
-            {
-                long logged = File.Exists(ErrorLog) ? new FileInfo(ErrorLog).Length : 0;
-                int exitCode = RunOnce(netns, timeoutMs, args);
-                if (attempt == 3 || !File.Exists(ErrorLog)) return exitCode;
-                var log = File.ReadAllBytes(ErrorLog);
-                if (log.Length <= logged || !Encoding.UTF8.GetString(log, (int)logged, log.Length - (int)logged).Contains("Could not open display")) return exitCode;
-                System.Threading.Thread.Sleep(1000);
-            }
-        }
-
-        // 程序的 error.log：%LOCALAPPDATA%\LanSniffer，未设置 LOCALAPPDATA 时 stubs/run.sh 用 ~/.local/share
-        private static string ErrorLog
-        {
-            get
-            {
-                var root = Environment.GetEnvironmentVariable("LOCALAPPDATA");
-                if (string.IsNullOrEmpty(root)) root = Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "", ".local", "share");
-                return Path.Combine(root, "LanSniffer", "error.log");
-            }
-        }
-
-        private static int RunOnce(string netns, int timeoutMs, string[] args)
         {
             using var process = Start(netns, args);
             var output = new StringBuilder();
