@@ -153,9 +153,15 @@ namespace LanSniffer {
                         break;
                     case Proto.Udp:
                         if (packet.DnsPort) {
-                            state.Dns.Enqueue(now);
-                            state.DnsResult.Enqueue(new DnsResultSample { Time = now, Fail = packet.DnsIsResponse && packet.DnsRcode == 3 });
-                            if (src != null) { src.DnsCount++; if (packet.DnsIsResponse && packet.DnsRcode == 3) src.DnsFailCount++; }
+                            // Queries count for the host that asks; an answer and its NXDOMAIN count
+                            // for the host it is sent to, not for the resolver that sends it.
+                            if (!packet.DnsIsResponse) { state.Dns.Enqueue(now); if (src != null) src.DnsCount++; }
+                            else {
+                                var asker = State(packet.DstIp);
+                                asker.DnsResult.Enqueue(new DnsResultSample { Time = now, Fail = packet.DnsRcode == 3 });
+                                TrimQueue(asker.DnsResult, now, 60, t => t.Time);
+                                if (dst != null && packet.DnsRcode == 3) dst.DnsFailCount++;
+                            }
                         }
                         break;
                 }
@@ -205,7 +211,7 @@ namespace LanSniffer {
         /// <summary>登记 IP/MAC 绑定；变化时产出高风险告警。</summary>
         public void ObserveBinding(string ip, string mac, DateTime time) {
             lock (_sync) {
-                if (string.IsNullOrEmpty(ip) || string.IsNullOrEmpty(mac) || mac == "00-00-00-00-00-00") return;
+                if (string.IsNullOrEmpty(ip) || ip == "0.0.0.0" || string.IsNullOrEmpty(mac) || mac == "00-00-00-00-00-00") return;
                 if (_ipMacBindings.TryGetValue(ip, out var oldMac) && oldMac != mac) {
                     Add("arp-change", Severity.High, ip,
                         "IP/MAC 绑定发生变化，疑似 ARP 欺骗或 IP 冲突",

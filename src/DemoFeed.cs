@@ -165,7 +165,7 @@ namespace LanSniffer
             for (int i = 0; i < 3; i++)
             {
                 list.Add(Make(Proto.Tcp, "192.168.1.50", "192.168.1.2", 49510 + i, 23, 120,
-                              "49510 → 23 [PSH|ACK] Seq=1 Win=64240  Telnet 明文会话",
+                              (49510 + i) + " → 23 [PSH|ACK] Seq=1 Win=64240  Telnet 明文会话",
                               now.AddSeconds(26).AddMilliseconds(i * 300)));
             }
 

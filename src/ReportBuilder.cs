@@ -24,7 +24,8 @@ namespace LanSniffer
             sb.AppendLine("数据来源：" + source + (live ? "（实时抓包）" : "（离线文件）"));
             sb.AppendLine("监听网卡：" + interfaceName);
             sb.AppendLine("开始时间：" + snap.StartedAt.ToString("yyyy-MM-dd HH:mm:ss"));
-            sb.AppendLine("持续时间：" + (DateTime.Now - snap.StartedAt).ToString(@"hh\:mm\:ss"));
+            TimeSpan elapsed = DateTime.Now - snap.StartedAt;
+            sb.AppendLine("持续时间：" + ((int)elapsed.TotalHours).ToString("00") + elapsed.ToString(@"\:mm\:ss"));
             sb.AppendLine();
 
             sb.AppendLine("一、总体结论");

@@ -48,5 +48,45 @@ namespace LanSniffer.Tests
             Assert.Equal(4, conv.Packets);
             Assert.Equal(35, conv.RttMs, 1);
         }
+
+        /// <summary>本地解析器替 10 台主机各答 21 个 NXDOMAIN：失败算在提问的主机上，解析器既不算 DNS 高频也不算解析失败。</summary>
+        [Fact]
+        public void DnsAnswersCountForTheAskingHostNotTheResolver()
+        {
+            var analyzer = new Analyzer(new[] { "192.168.1.100" }, "192.168.1.1");
+            var t0 = new DateTime(2026, 1, 1, 12, 0, 0);
+            for (int round = 0; round < 21; round++)
+                for (int c = 0; c < 10; c++)
+                {
+                    var client = "192.168.1." + (30 + c);
+                    var name = "x" + round + "-" + c + ".example.top";
+                    var time = t0.AddMilliseconds(round * 300 + c * 10);
+                    analyzer.Ingest(Decoder.FromIp(PacketBuilder.DnsQuery(client, "192.168.1.1", name), time));
+                    analyzer.Ingest(Decoder.FromIp(PacketBuilder.DnsResponse("192.168.1.1", client, name, 3), time.AddMilliseconds(5)));
+                }
+            var anomalies = analyzer.Snapshot().Anomalies;
+            Assert.DoesNotContain(anomalies, a => a.Subject == "192.168.1.1");
+            Assert.Equal(10, anomalies.Count(a => a.Type == "dns-nxdomain" && a.Subject.StartsWith("192.168.1.3")));
+        }
+
+        /// <summary>两台设备入网时用未分配地址 0.0.0.0 发 ARP 探测，不是 IP/MAC 绑定变化。</summary>
+        [Fact]
+        public void ArpProbesFromUnassignedAddressAreNoBindingChange()
+        {
+            var analyzer = new Analyzer(new[] { "192.168.1.100" }, "192.168.1.1");
+            var t0 = new DateTime(2026, 1, 1, 12, 0, 0);
+            analyzer.Ingest(Decoder.FromEthernet(PacketBuilder.Arp(1, "00-11-22-33-44-01", "0.0.0.0", "00-00-00-00-00-00", "192.168.1.50"), t0));
+            analyzer.Ingest(Decoder.FromEthernet(PacketBuilder.Arp(1, "00-11-22-33-44-02", "0.0.0.0", "00-00-00-00-00-00", "192.168.1.51"), t0.AddSeconds(1)));
+            Assert.Empty(analyzer.Snapshot().Anomalies);
+        }
+
+        /// <summary>抓包已持续 26 小时：报告的持续时间不因满一天而回绕。</summary>
+        [Fact]
+        public void ReportDurationKeepsWholeDays()
+        {
+            var analyzer = new Analyzer(new[] { "192.168.1.100" }, "192.168.1.1");
+            typeof(Analyzer).GetProperty("StartedAt").SetValue(analyzer, DateTime.Now.AddHours(-26).AddMinutes(-5));
+            Assert.Contains("持续时间：26:05:", ReportBuilder.Build(analyzer, "测试网卡", "实时", true));
+        }
     }
 }
