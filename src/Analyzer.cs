@@ -130,8 +130,8 @@ namespace LanSniffer {
                         src.OpenPorts.Add(packet.SrcPort);
                     }
                 }
-                if (src != null) { src.Bytes += packet.Length; if (_localIps.Contains(packet.SrcIp) || IsLocalLike(packet.SrcIp)) src.Sent += packet.Length; }
-                if (dst != null) { dst.Bytes += packet.Length; if (_localIps.Contains(packet.DstIp) || IsLocalLike(packet.DstIp)) dst.Recv += packet.Length; }
+                if (src != null) { src.Bytes += packet.Length; if (_localIps.Contains(packet.SrcIp)) src.Sent += packet.Length; }
+                if (dst != null) { dst.Bytes += packet.Length; if (_localIps.Contains(packet.DstIp)) dst.Recv += packet.Length; }
                 TrackConversation(packet);
                 TrackTcpQuality(packet);
                 TrackSights(packet);
@@ -176,8 +176,6 @@ namespace LanSniffer {
                 EvaluatePacketRules(packet, src);
             }
         }
-
-        bool IsLocalLike(string ip) => _localIps.Contains(ip);
 
         static void AddTo(Dictionary<string, long> map, string key, long value) {
             map.TryGetValue(key, out var current);
@@ -314,12 +312,12 @@ namespace LanSniffer {
             // ABytes grows only when the sender is A. Snapshot looks up the TCP quality entry by
             // this exact key, so changing the format here or in TrackTcpQuality loses the RTT,
             // retransmission and state columns.
-            bool swap = string.CompareOrdinal(packet.SrcIp, packet.DstIp) < 0 ||
-                        (string.CompareOrdinal(packet.SrcIp, packet.DstIp) == 0 && packet.SrcPort <= packet.DstPort);
-            var a = swap ? packet.SrcIp : packet.DstIp;
-            var b = swap ? packet.DstIp : packet.SrcIp;
-            int ap = swap ? packet.SrcPort : packet.DstPort;
-            int bp = swap ? packet.DstPort : packet.SrcPort;
+            bool forward = string.CompareOrdinal(packet.SrcIp, packet.DstIp) < 0 ||
+                           (string.CompareOrdinal(packet.SrcIp, packet.DstIp) == 0 && packet.SrcPort <= packet.DstPort);
+            var a = forward ? packet.SrcIp : packet.DstIp;
+            var b = forward ? packet.DstIp : packet.SrcIp;
+            int ap = forward ? packet.SrcPort : packet.DstPort;
+            int bp = forward ? packet.DstPort : packet.SrcPort;
             var key = a + ":" + ap + "-" + b + ":" + bp + "/" + packet.Proto;
             if (!_conversations.TryGetValue(key, out var conv)) {
                 conv = new Conversation { Key = key, A = a, B = b, APort = ap, BPort = bp, Proto = packet.Proto, First = packet.Time, Service = ServiceName(ap, bp, packet.Proto) };
@@ -327,7 +325,7 @@ namespace LanSniffer {
             }
             conv.Packets++;
             conv.Last = packet.Time;
-            if (swap) conv.ABytes += packet.Length; else conv.BBytes += packet.Length;
+            if (forward) conv.ABytes += packet.Length; else conv.BBytes += packet.Length;
             if (_hosts.TryGetValue(packet.SrcIp, out var src)) { src.Ports.Add(packet.SrcPort); if (src.Peers.Count < 64) src.Peers.Add(packet.DstIp); }
             if (_hosts.TryGetValue(packet.DstIp, out var dst)) { dst.Ports.Add(packet.DstPort); if (dst.Peers.Count < 64) dst.Peers.Add(packet.SrcIp); }
         }
@@ -677,9 +675,8 @@ namespace LanSniffer {
 
         public void GetTcpTotals(out long dataPackets, out long retrans, out long rst) {
             lock (_sync) {
-                long data = 0, re = 0, r = 0;
-                foreach (var q in _tcpFlows.Values) { data += q.DataPackets; re += q.Retrans; r += q.Rst; }
-                dataPackets = data; retrans = re; rst = r;
+                dataPackets = 0; retrans = 0; rst = 0;
+                foreach (var q in _tcpFlows.Values) { dataPackets += q.DataPackets; retrans += q.Retrans; rst += q.Rst; }
             }
         }
 
