@@ -273,13 +273,9 @@ namespace LanSniffer
             m.InternetLoss = _internetSent > 0 ? ((_internetSent - inet.Count) * 100.0 / _internetSent) : 0;
 
             // TCP（抓包推算）
-            long td, tr, trst;
-            _analyzer.GetTcpTotals(out td, out tr, out trst);
-            m.TcpDataPackets = td;
-            m.TcpRetrans = tr;
-            m.TcpRst = trst;
+            _analyzer.GetTcpTotals(out m.TcpDataPackets, out m.TcpRetrans, out m.TcpRst);
             // Example: 1000 data packets with 30 retransmissions gives 3%.
-            m.TcpRetransPct = td > 0 ? tr * 100.0 / td : 0;
+            m.TcpRetransPct = m.TcpDataPackets > 0 ? m.TcpRetrans * 100.0 / m.TcpDataPackets : 0;
 
             // DNS
             m.DnsQueries = dnsTimes.Count + _dnsFailures;
@@ -297,11 +293,7 @@ namespace LanSniffer
             m.LocalMbps = (stat.TotalBytes * 8) / 1e6 / secs;
 
             // 广播
-            int bd;
-            double bp;
-            _analyzer.GetBroadcastStats(out bd, out bp);
-            m.BroadcastCount = bd;
-            m.BroadcastPct = bp;
+            _analyzer.GetBroadcastStats(out m.BroadcastCount, out m.BroadcastPct);
 
             // 错误（采样期间的增量）
             m.NicInErrors = _nicInErrors;
