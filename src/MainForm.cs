@@ -81,12 +81,12 @@ namespace LanSniffer
             public string Error;
         }
 
-        public MainForm(bool demo, string pcap, int initialTab, int startCapture, string captureFile, int auditSeconds, string auditResult,
+        public MainForm(bool demo, string pcap, int initialTab, int captureSeconds, string captureFile, int auditSeconds, string auditResult,
             string shotFile, int lagSeconds, string lagResult, bool holdScreen, int shotDelay)
         {
             _demo = demo;
             _pcap = pcap;
-            _captureSeconds = startCapture;
+            _captureSeconds = captureSeconds;
             _captureFile = captureFile;
             _auditSeconds = auditSeconds;
             _auditResult = auditResult;
@@ -96,7 +96,7 @@ namespace LanSniffer
             _shotDelay = shotDelay > 0 ? shotDelay : 1500;
             _hold = holdScreen;
             if (shotFile != null) _pendingJobs++;
-            if (startCapture > 0) _pendingJobs++;
+            if (captureSeconds > 0) _pendingJobs++;
             if (lagSeconds > 0) _pendingJobs++;
 
             Text = AppInfo.FullTitle;

@@ -179,13 +179,13 @@ internal static class Program
             if (args[i].Equals("--tab", StringComparison.OrdinalIgnoreCase)) int.TryParse(args[i + 1], out initialTab);
         }
         // 自动化实操：--capture <秒数> [文件] 进入界面后自动开始抓包
-        int startCapture = 0;
+        int captureSeconds = 0;
         string captureFile = null;
         for (int i = 0; i < args.Length - 1; i++)
         {
             if (args[i].Equals("--capture", StringComparison.OrdinalIgnoreCase))
             {
-                int.TryParse(args[i + 1], out startCapture);
+                int.TryParse(args[i + 1], out captureSeconds);
                 // The optional file is whatever follows the seconds, even if that is another
                 // option.
                 if (i + 2 < args.Length) captureFile = args[i + 2];
@@ -233,7 +233,7 @@ internal static class Program
         try
         {
             // The form is disposed once Application.Run returns.
-            using var form = new MainForm(demo, pcap, initialTab, startCapture, captureFile, auditSeconds, auditResult, shotFile, lagSeconds, lagResult, holdScreen, shotDelay);
+            using var form = new MainForm(demo, pcap, initialTab, captureSeconds, captureFile, auditSeconds, auditResult, shotFile, lagSeconds, lagResult, holdScreen, shotDelay);
             Application.Run(form);
         }
         catch (Exception ex)
@@ -248,7 +248,7 @@ internal static class Program
         if (ex == null) return;
         try
         {
-            var dir = Environment.ExpandEnvironmentVariables("%LOCALAPPDATA%\\LanSniffer");
+            var dir = Environment.ExpandEnvironmentVariables(AppInfo.LogDirectory);
             Directory.CreateDirectory(dir);
             File.AppendAllText(Path.Combine(dir, "error.log"),
                 $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {ex}{Environment.NewLine}{Environment.NewLine}", System.Text.Encoding.UTF8);
@@ -258,8 +258,8 @@ internal static class Program
         {
             // Showing the message can fail in a session without a desktop. That is swallowed
             // because the log has already been attempted.
-            MessageBox.Show($"程序遇到错误：{ex.Message}{Environment.NewLine}{Environment.NewLine}详细信息已写入：{Environment.ExpandEnvironmentVariables("%LOCALAPPDATA%\\LanSniffer")}\\error.log",
-                "局域网抓包分析工具", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show($"程序遇到错误：{ex.Message}{Environment.NewLine}{Environment.NewLine}详细信息已写入：{Environment.ExpandEnvironmentVariables(AppInfo.LogDirectory)}\\error.log",
+                AppInfo.Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         catch { }
     }
