@@ -118,14 +118,14 @@ namespace LanSniffer
                 // here and in the next loop run in a fixed order, so reordering them changes every
                 // name for a given seed.
                 var ts = now.AddSeconds(15).AddMilliseconds(i * 200);
-                var fpName = "x" + random.Next(100000, 999999) + "-ads." + (random.Next(2) == 0 ? "xyz" : "top");
+                var dgaName = "x" + random.Next(100000, 999999) + "-ads." + (random.Next(2) == 0 ? "xyz" : "top");
                 var q = Make(Proto.Udp, "192.168.1.30", Gateway, 52000 + i, 53, 78,
-                             "DNS 查询 " + fpName + " A", ts);
-                q.DnsPort = true; q.DnsName = fpName; q.DnsQueryType = 1;
+                             "DNS 查询 " + dgaName + " A", ts);
+                q.DnsPort = true; q.DnsName = dgaName; q.DnsQueryType = 1;
                 list.Add(q);
                 var resp = Make(Proto.Udp, Gateway, "192.168.1.30", 53, 52000 + i, 96,
-                                "DNS 响应 NXDOMAIN " + fpName + " A", ts.AddMilliseconds(60));
-                resp.DnsPort = true; resp.DnsName = fpName; resp.DnsIsResponse = true; resp.DnsRcode = 3;
+                                "DNS 响应 NXDOMAIN " + dgaName + " A", ts.AddMilliseconds(60));
+                resp.DnsPort = true; resp.DnsName = dgaName; resp.DnsIsResponse = true; resp.DnsRcode = 3;
                 list.Add(resp);
             }
             for (int i = 0; i < 6; i++)

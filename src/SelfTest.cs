@@ -34,7 +34,7 @@ public static class SelfTest
                 PacketBuilder.Tcp("192.168.1.5", "192.168.1.9", 50000, 80, 100, 0x02));
             var p = Decoder.FromEthernet(frame, DateTime.Now);
             Assert(p != null, "解码结果为 null");
-            Assert(p!.SrcIp == "192.168.1.5", $"源 IP 错误：{p.SrcIp}");
+            Assert(p.SrcIp == "192.168.1.5", $"源 IP 错误：{p.SrcIp}");
             Assert(p.DstPort == 80, $"目的端口错误：{p.DstPort}");
             Assert(p.IsSyn, "未识别为 SYN");
             // PacketBuilder.Ethernet takes the destination MAC first, so the decoded source must
@@ -49,7 +49,7 @@ public static class SelfTest
             var frame = PacketBuilder.Arp(2, "B4-0F-3B-11-22-33", "192.168.1.1", "00-11-22-33-44-55", "192.168.1.50");
             var p = Decoder.FromEthernet(frame, DateTime.Now);
             Assert(p != null, "ARP 解码失败");
-            Assert(p!.Proto == Proto.Arp, "协议不是 ARP");
+            Assert(p.Proto == Proto.Arp, "协议不是 ARP");
             Assert(p.SrcIp == "192.168.1.1", "ARP 发送方 IP 错误");
             Assert(p.SrcMac == "B4-0F-3B-11-22-33", "ARP 发送方 MAC 错误");
         });
@@ -61,13 +61,13 @@ public static class SelfTest
             // FromIp.
             var q = Decoder.FromIp(query, DateTime.Now);
             Assert(q != null && q.DnsPort, "DNS 查询未标记");
-            Assert(q!.DnsName == "www.example.com", $"查询域名错误：{q.DnsName}");
+            Assert(q.DnsName == "www.example.com", $"查询域名错误：{q.DnsName}");
             Assert(!q.DnsIsResponse, "查询被误判为响应");
 
             // Response code 3 is NXDOMAIN.
             var nx = PacketBuilder.DnsResponse("192.168.1.1", "192.168.1.5", "no-such-host.example.com", 3);
             var r = Decoder.FromIp(nx, DateTime.Now);
-            Assert(r != null && r!.DnsIsResponse && r.DnsRcode == 3, "NXDOMAIN 未识别");
+            Assert(r != null && r.DnsIsResponse && r.DnsRcode == 3, "NXDOMAIN 未识别");
             Assert(r.DnsName == "no-such-host.example.com", $"响应域名错误：{r.DnsName}");
         });
 
@@ -78,7 +78,7 @@ public static class SelfTest
             var pkt = PacketBuilder.Http("192.168.1.5", "192.168.1.9", 50010, "POST /login.asp HTTP/1.1", "oa.local", true);
             var p = Decoder.FromIp(pkt, DateTime.Now);
             Assert(p != null, "HTTP 解码失败");
-            Assert(p!.HttpHost == "oa.local", $"Host 头错误：{p.HttpHost}");
+            Assert(p.HttpHost == "oa.local", $"Host 头错误：{p.HttpHost}");
             Assert(p.HttpBasic, "未识别 Basic 认证");
         });
 
@@ -86,7 +86,7 @@ public static class SelfTest
         {
             var pkt = PacketBuilder.Http("192.168.1.5", "192.168.1.9", 50011, "POST /login HTTP/1.1", "192.168.1.9", false, "user=admin&password=Admin123");
             var p = Decoder.FromIp(pkt, DateTime.Now);
-            Assert(p != null && p!.HttpPassword, "未识别明文口令字段");
+            Assert(p != null && p.HttpPassword, "未识别明文口令字段");
         });
 
         Check("解码：TLS ClientHello SNI", () =>
@@ -94,13 +94,13 @@ public static class SelfTest
             var pkt = PacketBuilder.TlsClientHello("192.168.1.5", "104.16.1.1", 50012, "www.example.org");
             var p = Decoder.FromIp(pkt, DateTime.Now);
             Assert(p != null, "TLS 解码失败");
-            Assert(p!.Sni == "www.example.org", $"SNI 解析错误：{p.Sni}");
+            Assert(p.Sni == "www.example.org", $"SNI 解析错误：{p.Sni}");
         });
 
         Check("解码：ICMP / 截断包", () =>
         {
             var icmp = Decoder.FromIp(PacketBuilder.IcmpEcho("192.168.1.5", "192.168.1.1"), DateTime.Now);
-            Assert(icmp != null && icmp!.Proto == Proto.Icmp && icmp.IcmpType == 8, "ICMP Echo 识别错误");
+            Assert(icmp != null && icmp.Proto == Proto.Icmp && icmp.IcmpType == 8, "ICMP Echo 识别错误");
             // A two-byte IPv4 header and an 8-byte frame, shorter than the 14-byte Ethernet
             // header, must both yield null rather than throw.
             Assert(Decoder.FromIp(new byte[] { 0x45, 0x00 }, DateTime.Now) == null, "截断包应返回 null");
