@@ -10,7 +10,7 @@ namespace LanSniffer.Tests
 {
     public class CaptureTests
     {
-        /// <summary>作业 13：--capturetest 在命名空间 A 里抓包，B 持续 ping A。</summary>
+        /// <summary>--capturetest 在命名空间 A 里抓包，B 持续 ping A。</summary>
         [Fact]
         public void CaptureTestReportsElevationAndReceivesPackets()
         {
@@ -38,7 +38,7 @@ namespace LanSniffer.Tests
         }
 
         /// <summary>
-        /// 作业 10/11/12：--capture 在命名空间 A 里抓 7 秒，B 向 A 发带 Basic 口令的 HTTP 请求。窗口实时分析出明文凭据
+        /// --capture 在命名空间 A 里抓 7 秒，B 向 A 发带 Basic 口令的 HTTP 请求。窗口实时分析出明文凭据
         /// （异常页截图里有高危红色行），写出的是原始 IP pcap（导出按钮用同一写法）。
         /// </summary>
         [Fact]
@@ -76,7 +76,7 @@ namespace LanSniffer.Tests
         }
 
         /// <summary>
-        /// 作业 10 的出错路径：测试进程没有载入替身，SIO_RCVALL 在 Linux 上失败。按下开始抓包后
+        /// 开始抓包按钮的出错路径：测试进程没有载入替身，SIO_RCVALL 在 Linux 上失败。按下开始抓包后
         /// 弹出错误框、状态栏写明原因，窗口照常可用。有替身的真实抓包由上面的 --capture 覆盖。
         /// </summary>
         [Fact]

@@ -9,7 +9,7 @@ namespace LanSniffer.Tests
     public class DiscoveryTests
     {
         /// <summary>
-        /// 作业 15（与 14 共用同一轮发现的代码）：程序在 A 里 --audit 2，B 有两个地址；之后 B 换 MAC、A 清缓存，
+        /// 定时审计（与主机发现按钮共用同一轮发现的代码）：程序在 A 里 --audit 2，B 有两个地址；之后 B 换 MAC、A 清缓存，
         /// 后来一轮写出的主机表带上 MAC 变化备注。审计本身不关窗口。
         /// </summary>
         [Fact]

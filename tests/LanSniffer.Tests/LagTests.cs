@@ -6,7 +6,7 @@ using Xunit;
 namespace LanSniffer.Tests
 {
     /// <summary>
-    /// 作业 16/17：--lag 在命名空间 A 里运行，B 是网关、DNS（不应答）与公网探测地址，
+    /// --lag 在命名空间 A 里运行，B 是网关、DNS（不应答）与公网探测地址，
     /// 探测地址经 LANSNIFFER_INTERNET_PROBE 指向 B，没有任何包离开这对 veth。
     /// </summary>
     public class LagTests

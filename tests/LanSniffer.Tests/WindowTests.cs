@@ -9,7 +9,7 @@ using Xunit;
 
 namespace LanSniffer.Tests
 {
-    /// <summary>主窗口（jobs 5–9）：在 Xvfb 下像用户那样启动，必要时在测试进程里直接建窗口按按钮。</summary>
+    /// <summary>主窗口：在 Xvfb 下像用户那样启动，必要时在测试进程里直接建窗口按按钮。</summary>
     public class WindowTests
     {
         // 截图里某种颜色的像素数（用来认出按级别上色的异常行）

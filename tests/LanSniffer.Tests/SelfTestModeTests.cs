@@ -4,7 +4,7 @@ using Xunit;
 
 namespace LanSniffer.Tests
 {
-    public class SelfTestJobTests
+    public class SelfTestModeTests
     {
         [Fact]
         public void SelfTestPassesAllThirteenChecks()
